@@ -358,7 +358,25 @@ internal class GridExcelTransfer
             foreach( C1DisplayColumn col in this.integratedGrid.Splits[0].DisplayColumns )
                 col.Visible = true;
 
-            // Unbound mode first drops the old binding and rows, then pre-creates rowCount rows;
+            // Only the deepest outline level holds data rows; the shallower levels are group
+            // headers from an export and are skipped.
+            int level = 0;
+            int dataRowCount = 0;
+            for (int rowIdx = firstDataRow; rowIdx < rowCount; rowIdx++)
+            {
+                var xlRow = this.xlSheet.Rows[rowIdx];
+                if (xlRow.OutlineLevel > level)
+                {
+                    level = xlRow.OutlineLevel;
+                    dataRowCount = 0;
+                } 
+                if (xlRow.OutlineLevel == level)
+                {
+                    dataRowCount++;
+                }
+            }
+
+            // Unbound mode first drops the old binding and rows, then pre-creates one row per data row;
             // bound sources are emptied so that AddNewRec can append.
             if (!this.integratedGrid.IsBoundMode)
             {
@@ -366,7 +384,7 @@ internal class GridExcelTransfer
                 this.integratedGrid.SetDataBinding();
                 this.integratedGrid.Rows.Clear();
                 // Load data
-                this.integratedGrid.AddRows(rowCount);
+                this.integratedGrid.AddRows(dataRowCount);
             }
             else if (this.integratedGrid.DataSource is DataSet)
             {
@@ -382,18 +400,6 @@ internal class GridExcelTransfer
                 {
                     this.integratedGrid.Delete();
                 }
-            }
-
-            // Only the deepest outline level holds data rows; the shallower levels are group
-            // headers from an export and are skipped.
-            int level = 0;
-            for (int rowIdx = firstDataRow; rowIdx < rowCount; rowIdx++)
-            {
-                var xlRow = this.xlSheet.Rows[rowIdx];
-                if (xlRow.OutlineLevel > level)
-                {
-                    level = xlRow.OutlineLevel;
-                } 
             }
 
             int dataRowIdx = 0;
@@ -600,7 +606,7 @@ internal class GridExcelTransfer
                 }
                 if (displayCol.Frozen)
                 {
-                    freezeCount = colIdx;
+                    freezeCount = colIdx + 1;
                 }
                 // One merge slot is added per exported column, with -1 meaning no run is open.
                 this.merges.Add(-1);
@@ -765,7 +771,7 @@ internal class GridExcelTransfer
                         mergeable = false;
                     }
                     // A run still open when the last row is written is closed here.
-                    if(row2write == this.split.Rows.Count && row2write - this.merges[colIdx] >= 1)
+                    if(row2write == this.split.Rows.Count + this.xlSheet.Rows.Frozen - 1 && row2write - this.merges[colIdx] >= 1)
                     {
                         this.xlSheet.MergedCells.Add(new XLCellRange(this.merges[colIdx], row2write, colIdx, colIdx));
                     }
