@@ -181,7 +181,7 @@ namespace C1.Excel
             switch (cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType)
             {
                 case CellType.Numeric:
-                    return DateUtil.IsCellDateFormatted(cell) ? (object)(cell.DateCellValue ?? DateTime.MinValue) : cell.NumericCellValue;
+                    return DateUtil.IsADateFormat(cell.CellStyle.DataFormat, cell.CellStyle.GetDataFormatString()) ? (object)(DateUtil.IsValidExcelDate(cell.NumericCellValue) ? cell.DateCellValue.Value : DateTime.MinValue) : cell.NumericCellValue;
                 case CellType.String:
                     return cell.StringCellValue;
                 case CellType.Boolean:
