@@ -195,11 +195,12 @@ namespace C1.Excel
 
         private ICellStyle GetStyle(XLStyle style, C1XLBook book)
         {
-            if (this.styles.TryGetValue(style.Key, out var cellStyle))
+            var key = style.Key;
+            if (this.styles.TryGetValue(key, out var cellStyle))
             {
                 return cellStyle;
             }
-            cellStyle = this.styles[style.Key] = this.workbook.CreateCellStyle();
+            cellStyle = this.styles[key] = this.workbook.CreateCellStyle();
             var font = this.workbook.CreateFont();
             var xlFont = style.Font ?? book.DefaultFont;
             this.SetFont(font, xlFont, style.ForeColor.A != 0 ? style.ForeColor : xlFont.Color);
@@ -234,7 +235,6 @@ namespace C1.Excel
         {
             var font = ReadFont(cellStyle.GetFont(workbook), workbook);
             var filled = cellStyle.FillPattern != FillPattern.NoFill;
-            Enum.TryParse(cellStyle.VerticalAlignment.ToString(), out XLAlignVert alignVert);
             return new XLStyle(book)
             {
                 Font = font,
@@ -247,7 +247,7 @@ namespace C1.Excel
                 BorderRight = cellStyle.BorderRight == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair,
                 WordWrap = cellStyle.WrapText,
                 AlignHorz = Enum.TryParse(cellStyle.Alignment.ToString(), out XLAlignHorz alignHorz) ? alignHorz : XLAlignHorz.General,
-                AlignVert = alignVert == XLAlignVert.Top && cellStyle.VerticalAlignment != VerticalAlignment.Top ? XLAlignVert.Bottom : alignVert,
+                AlignVert = Enum.TryParse(cellStyle.VerticalAlignment.ToString(), out XLAlignVert alignVert) ? alignVert : XLAlignVert.Bottom,
                 Format = cellStyle.GetDataFormatString(),
             };
         }

@@ -140,7 +140,8 @@ namespace C1.Excel
             {
                 return xlFormat;
             }
-            var twelveHour = tokens.Any(t => t.Length > 1 && t.Contains("/"));
+            bool IsAmPm(string token) => token.Length > 2 && token.Contains("/");
+            var twelveHour = tokens.Any(IsAmPm);
             var result = new StringBuilder();
             var previous = ' ';
             for (int i = 0; i < tokens.Count; i++)
@@ -151,7 +152,7 @@ namespace C1.Excel
                 {
                     result.Append('\'').Append(token.Trim('"')).Append('\'');
                 }
-                else if (token.Length > 1 && token.Contains("/"))
+                else if (IsAmPm(token))
                 {
                     result.Append(token.Length > 3 ? "tt" : "t");
                 }

@@ -43,7 +43,10 @@ namespace C1.Win.TrueDBGrid
             get
             {
                 var count = this.Grid.RowCount;
-                this.rows.RemoveRange(System.Math.Min(count, this.rows.Count), System.Math.Max(0, this.rows.Count - count));
+                if (this.rows.Count > count)
+                {
+                    this.rows.RemoveRange(count, this.rows.Count - count);
+                }
                 while (this.rows.Count < count)
                 {
                     this.rows.Add(new ViewRow(this.rows.Count));
