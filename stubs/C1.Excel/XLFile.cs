@@ -241,10 +241,10 @@ namespace C1.Excel
                 ForeColor = font.Color,
                 BackPattern = filled ? XLPattern.Solid : XLPattern.None,
                 BackColor = filled ? ToColor(cellStyle.FillForegroundColorColor?.RGB) : Color.Empty,
-                BorderTop = cellStyle.BorderTop == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair,
-                BorderBottom = cellStyle.BorderBottom == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair,
-                BorderLeft = cellStyle.BorderLeft == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair,
-                BorderRight = cellStyle.BorderRight == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair,
+                BorderTop = Line(cellStyle.BorderTop),
+                BorderBottom = Line(cellStyle.BorderBottom),
+                BorderLeft = Line(cellStyle.BorderLeft),
+                BorderRight = Line(cellStyle.BorderRight),
                 WordWrap = cellStyle.WrapText,
                 AlignHorz = Enum.TryParse(cellStyle.Alignment.ToString(), out XLAlignHorz alignHorz) ? alignHorz : XLAlignHorz.General,
                 AlignVert = Enum.TryParse(cellStyle.VerticalAlignment.ToString(), out XLAlignVert alignVert) ? alignVert : XLAlignVert.Bottom,
@@ -302,6 +302,8 @@ namespace C1.Excel
         }
 
         private static BorderStyle Border(XLLineStyle line) => line == XLLineStyle.None ? BorderStyle.None : BorderStyle.Hair;
+
+        private static XLLineStyle Line(BorderStyle border) => border == BorderStyle.None ? XLLineStyle.None : XLLineStyle.Hair;
 
         private static byte[] Rgb(Color color) => new[] { color.R, color.G, color.B };
 
