@@ -138,6 +138,7 @@ public class LoadExcelTests
         Assert.Equal(2, grid.RowCount);
         Assert.Equal(new object[] { "A", 1, "b" }, new[] { grid.GetData(0, grid.Columns[0], -1), grid.GetData(0, grid.Columns[1], -1), grid.GetData(1, grid.Columns[0], -1) });
         Assert.Single(errors);
+        Assert.ThrowsAny<FormatException>(() => grid.Columns[1].Value = "later");
     }
 
     [Fact]

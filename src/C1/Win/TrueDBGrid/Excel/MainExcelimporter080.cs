@@ -487,8 +487,10 @@ internal class GridExcelTransfer
         }
         finally
         {
-            // EndUpdate runs even after a failure, because BeginUpdate has already been called.
+            // EndUpdate runs even after a failure, because BeginUpdate has already been called;
+            // the error handler is removed so that later grid errors are not marked handled.
             this.integratedGrid.EndUpdate();
+            this.integratedGrid.Error -= this.OnGridError;
             if (frm != null)
             {
                 frm.Cursor = savedCursor;
@@ -820,7 +822,7 @@ internal class GridExcelTransfer
                 {
                     groupText = ((GroupByView)this.split).GetData(groupRow, colIdx, columns[colIdx]).ToString();
                     this.xlSheet[row2write, colIdx].Value = groupText;
-                    style = this.split.GetDataCellStyle(viewRow, dataRowIdx, colIdx, groupText);
+                    style = this.split.GetDataCellStyle(viewRow, dataRowIdx, this.columns.IndexOf(columns[colIdx]), groupText);
                     this.xlSheet[row2write, colIdx].Style = this.Convert(style, groupText);
                 }
             }
