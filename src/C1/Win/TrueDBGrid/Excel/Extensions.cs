@@ -626,7 +626,7 @@ internal class GridExcelTransfer
             if (hasCaptionRow)
             {
                 // The caption spans all exported columns; with no columns the range ends at -1.
-                this.xlSheet.MergedCells.Add(new XLCellRange(0, 0, 0, columns.Count() - 1));
+                this.xlSheet.MergedCells.Add(new XLCellRange(0, 0, 0, columns.Count - 1));
                 this.xlSheet.Rows[0].Height = C1XLBook.PixelsToTwips(this.integratedGrid.CaptionHeight);
                 this.xlSheet[0, 0].Value = this.integratedGrid.Caption;
                 this.xlSheet[0, 0].Style = this.Convert(this.integratedGrid.CaptionStyle, null);
@@ -696,7 +696,6 @@ internal class GridExcelTransfer
             }
 
             var mergeable = false;
-            var useTranslatedValuesBase = useTranslatedValues;
             int dataRowIndex = viewRow.DataRowIndex;
             // A data row index of -1 means there is no data behind the row, so nothing is written.
             if (dataRowIndex == -1)
@@ -707,14 +706,13 @@ internal class GridExcelTransfer
             for (int colIdx = 0; colIdx < columns.Count; colIdx++)
             {
                 var displayCol = columns[colIdx];
-                var tmpUseTranslatedValues = useTranslatedValuesBase;
                 object cellData;
 
-                var valueItems = (displayCol.m_dataCol?.ValueItems);
+                var valueItems = displayCol.m_dataCol?.ValueItems;
                 // Translated values are written as display text; columns with no format use the
                 // grid's display text, and formatted columns keep the raw value so that Excel
                 // applies the format.
-                if (tmpUseTranslatedValues && valueItems != null && valueItems.Translate)
+                if (useTranslatedValues && valueItems != null && valueItems.Translate)
                 {
                     cellData = this.integratedGrid.GetData(dataRowIndex, displayCol.DataColumn, -1);             
                     cellData = valueItems.TranslateValue(cellData?.ToString())?.DisplayValue;
@@ -735,8 +733,7 @@ internal class GridExcelTransfer
                 }
                 if (cellData is Guid)
                 {
-                    var cellDataAsGuid = (Guid)cellData;
-                    cellData = cellDataAsGuid.ToString(displayCol.DataColumn.NumberFormat);
+                    cellData = ((Guid)cellData).ToString(displayCol.DataColumn.NumberFormat);
                 }
                 this.xlSheet[row2write, colIdx].Value = cellData;
                 // Style lookup needs the column's index among all display columns, not its
@@ -820,7 +817,7 @@ internal class GridExcelTransfer
 
                 if (colIdx != this.groupTextPos)
                 {
-                    groupText = ((GroupByView)this.split).GetData(groupRow, colIdx, columns[colIdx]).ToString();
+                    groupText = groupByView.GetData(groupRow, colIdx, columns[colIdx]).ToString();
                     this.xlSheet[row2write, colIdx].Value = groupText;
                     style = this.split.GetDataCellStyle(viewRow, dataRowIdx, this.columns.IndexOf(columns[colIdx]), groupText);
                     this.xlSheet[row2write, colIdx].Style = this.Convert(style, groupText);
