@@ -151,7 +151,7 @@ internal class GridExcelTransfer
     /// Sheet row of the last data row written, which merge checks compare against; -1 before any
     /// data row is written.
     /// </summary>
-    int dataLoadRowIdx = -1;
+    int lastDataRowIdx = -1;
 
     /// <summary>
     /// Constructor.
@@ -756,11 +756,11 @@ internal class GridExcelTransfer
                     {
                         this.merges[colIdx] = row2write;
                     } 
-                    else if( ! cellData.Equals(this.xlSheet[this.dataLoadRowIdx, colIdx].Value) || (displayCol.Merge == ColumnMergeEnum.Restricted && mergeable))
+                    else if( ! cellData.Equals(this.xlSheet[this.lastDataRowIdx, colIdx].Value) || (displayCol.Merge == ColumnMergeEnum.Restricted && mergeable))
                     {
                         if (row2write - this.merges[colIdx] > 1)
                         {
-                            this.xlSheet.MergedCells.Add(new XLCellRange(this.merges[colIdx], this.dataLoadRowIdx, colIdx, colIdx));
+                            this.xlSheet.MergedCells.Add(new XLCellRange(this.merges[colIdx], this.lastDataRowIdx, colIdx, colIdx));
                         }
                         this.merges[colIdx] = row2write;
                         mergeable = true;
@@ -778,7 +778,7 @@ internal class GridExcelTransfer
             }
             // The last data row written is remembered so that the next row can compare its values
             // and close runs.
-            this.dataLoadRowIdx = row2write;
+            this.lastDataRowIdx = row2write;
         }
         else
         {
@@ -808,7 +808,7 @@ internal class GridExcelTransfer
                     // end merge currently IF unbounded cell is hit
                     if (row2write - this.merges[colIdx] > 1)
                     {
-                        this.xlSheet.MergedCells.Add(new XLCellRange(this.merges[colIdx], this.dataLoadRowIdx, colIdx, colIdx));
+                        this.xlSheet.MergedCells.Add(new XLCellRange(this.merges[colIdx], this.lastDataRowIdx, colIdx, colIdx));
                     }
                 }
 
@@ -898,9 +898,9 @@ internal class GridExcelTransfer
         return this.Convert(xlStyle, null);
     }
 
-    private Style Convert(XLStyle tiStyle, object cellData)
+    private Style Convert(XLStyle xlStyle, object cellData)
     {
-        if (tiStyle == null)
+        if (xlStyle == null)
         {
             return null;
         }
@@ -908,34 +908,34 @@ internal class GridExcelTransfer
         // Each imported style starts from the grid's normal style and is added to the grid's
         // Styles collection.
         var cellStyle = new Style(this.integratedGrid.m_styleNormal);
-        if (tiStyle.Font != null)
+        if (xlStyle.Font != null)
         {
-            cellStyle.Font = tiStyle.Font.ToFont();
+            cellStyle.Font = xlStyle.Font.ToFont();
         }
         // A colour with zero alpha counts as unset; with no fill and no back colour the text falls
         // back to opaque black.
-        if (tiStyle.ForeColor.A != 0)
+        if (xlStyle.ForeColor.A != 0)
         {
-            cellStyle.ForeColor = tiStyle.ForeColor;
-        } else if (tiStyle.BackPattern == XLPattern.None)
+            cellStyle.ForeColor = xlStyle.ForeColor;
+        } else if (xlStyle.BackPattern == XLPattern.None)
         {
-            if (tiStyle.BackColor.A == 0)
+            if (xlStyle.BackColor.A == 0)
             {
                 cellStyle.ForeColor = System.Drawing.Color.FromArgb(255, 0, 0, 0);
             }
         }
         // A back colour is used only when the cell has a fill pattern.
-        if (tiStyle.BackPattern != XLPattern.None)
+        if (xlStyle.BackPattern != XLPattern.None)
         {
-            if (tiStyle.BackColor.A != 0)
+            if (xlStyle.BackColor.A != 0)
             {
-                cellStyle.BackColor = tiStyle.BackColor;
+                cellStyle.BackColor = xlStyle.BackColor;
             }
         }
-        cellStyle.WrapText = tiStyle.WordWrap;
-        cellStyle.VerticalAlignment = tiStyle.AlignVert == XLAlignVert.Bottom ? AlignVertEnum.Bottom : tiStyle.AlignVert == XLAlignVert.Center ? AlignVertEnum.Center : AlignVertEnum.Top;
+        cellStyle.WrapText = xlStyle.WordWrap;
+        cellStyle.VerticalAlignment = xlStyle.AlignVert == XLAlignVert.Bottom ? AlignVertEnum.Bottom : xlStyle.AlignVert == XLAlignVert.Center ? AlignVertEnum.Center : AlignVertEnum.Top;
         // Fill alignment is mapped to centre, and anything not listed maps to far.
-        cellStyle.HorizontalAlignment = tiStyle.AlignHorz == XLAlignHorz.Center || tiStyle.AlignHorz == XLAlignHorz.Fill ? AlignHorzEnum.Center : tiStyle.AlignHorz == XLAlignHorz.General ? AlignHorzEnum.General : tiStyle.AlignHorz == XLAlignHorz.Left ? AlignHorzEnum.Near : tiStyle.AlignHorz == XLAlignHorz.Justify ? AlignHorzEnum.Justify : AlignHorzEnum.Far;
+        cellStyle.HorizontalAlignment = xlStyle.AlignHorz == XLAlignHorz.Center || xlStyle.AlignHorz == XLAlignHorz.Fill ? AlignHorzEnum.Center : xlStyle.AlignHorz == XLAlignHorz.General ? AlignHorzEnum.General : xlStyle.AlignHorz == XLAlignHorz.Left ? AlignHorzEnum.Near : xlStyle.AlignHorz == XLAlignHorz.Justify ? AlignHorzEnum.Justify : AlignHorzEnum.Far;
         this.integratedGrid.Styles.Add(cellStyle);
         return cellStyle;
     }
