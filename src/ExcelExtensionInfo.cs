@@ -9,5 +9,5 @@ using System.ComponentModel;
 static class ExcelExtensionInfo
 {
     public const string ComponentName = "C1.Win.TrueDBGrid.Excel";
-    public const string ExtensionDescription = "C1.Win.TrueDBGrid.Excel extension.";
+    public const string ExtensionDescription = ComponentName + " extension.";
 }
